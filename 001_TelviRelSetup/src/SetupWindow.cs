@@ -301,7 +301,7 @@ internal sealed class SetupWindow : Window
     {
         var text = error.Message;
         // Only the most recent error is kept; each write replaces the file.
-        var logDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelviRel", "setup-logs");
+        var logDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "TelviRel", "setup-logs");
         try
         {
             Directory.CreateDirectory(logDirectory);

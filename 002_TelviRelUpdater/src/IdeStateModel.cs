@@ -43,7 +43,7 @@ public sealed record SemVersion(System.Numerics.BigInteger Major, System.Numeric
 public sealed class ManagedInstallation(string? root=null)
 {
     public string Root{get;}=Path.GetFullPath(root??DefaultRoot);
-    public static string DefaultRoot=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"TelviRel","ide");
+    public static string DefaultRoot=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,Environment.SpecialFolderOption.DoNotVerify),"TelviRel","ide");
     public string Versions=>Path.Combine(Root,"versions");
     public string Launcher=>Path.Combine(Root,"launcher","TelviRel.Launcher"+(OperatingSystem.IsWindows()?".exe":""));
     public string VersionDirectory(string hash){ReleaseFormat.CheckHash(hash);return Path.Combine(Versions,hash);}

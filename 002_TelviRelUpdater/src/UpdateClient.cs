@@ -76,22 +76,23 @@ public sealed class UpdateClient : IDisposable {
   }
   public async Task Download(ReleaseManifest manifest,string destination,IProgress<long>? progress=null,
       CancellationToken token=default) {
-    using var response=await Get(manifest.Download,token);
+    using var response=await Get("ide/packages/"+manifest.PackageSha256+".zip",token);
     long? total=response.Content.Headers.ContentLength;
     // A missing Content-Length gives null, which never equals the size, so such a response is
     // rejected.
-    if(total!=manifest.Size) throw new InvalidDataException("Release size mismatch.");
+    if(total!=manifest.PackageSize) throw new InvalidDataException("Release size mismatch.");
+    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destination))!);
     await using var input=await response.Content.ReadAsStreamAsync(token);
     await using var output=new FileStream(destination,FileMode.Create,FileAccess.Write,FileShare.None);
     var buffer=new byte[256*1024]; long count=0; int read;
     while((read=await input.ReadAsync(buffer,token))>0) {
       // Stops as soon as the stream exceeds the pinned size instead of filling the disk.
-      count+=read; if(count>manifest.Size) throw new InvalidDataException("Release too large.");
+      count+=read; if(count>manifest.PackageSize) throw new InvalidDataException("Release too large.");
       await output.WriteAsync(buffer.AsMemory(0,read),token);
       progress?.Report(count);
     }
     // A short stream ends the loop without error, so the final count must match exactly.
-    if(count!=manifest.Size) throw new InvalidDataException("Release size mismatch.");
+    if(count!=manifest.PackageSize) throw new InvalidDataException("Release size mismatch.");
     await output.FlushAsync(token);
   }
   public void Dispose() { client.Dispose(); gate.Dispose(); }
