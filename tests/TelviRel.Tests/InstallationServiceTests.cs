@@ -6,17 +6,21 @@ namespace TelviRel.Tests;
 
 public class InstallationServiceTests
 {
+    /// <summary>A service on a fresh root, with the release's package downloaded into it.</summary>
+    static (InstallationService Service, string Package, byte[] Envelope) Downloaded()
+    {
+        var feed = Publisher.Publish(Signed.Key, "stable", "1.0.0", Signed.Package);
+        var service = new InstallationService(new ManagedInstallation(Path.Combine(Signed.Folder(), "IDE ü")));
+        var package = Path.Combine(service.Installation.Root, "packages", Path.GetFileName(feed.Keys.Single(k => k.StartsWith("ide/packages/"))));
+        ManagedInstallation.AtomicWrite(package, Signed.Package);
+        return (service, package, Signed.Envelope(feed, "stable"));
+    }
+
     [Fact]
     public async Task InstallStartRepairAndUninstall()
     {
-        var feed = Publisher.Publish(Signed.Key, "stable", "1.0.0", Signed.Package);
-        var envelope = Signed.Envelope(feed, "stable");
+        var (service, package, envelope) = Downloaded();
         var hash = ReleaseFormat.Hash(envelope);
-        var service = new InstallationService(new ManagedInstallation(Path.Combine(Signed.Folder(), "IDE ü")));
-        Assert.False(service.Exists);
-        var package = Path.Combine(service.Installation.Root, "packages", Path.GetFileName(feed.Keys.Single(k => k.StartsWith("ide/packages/"))));
-        ManagedInstallation.AtomicWrite(package, Signed.Package);
-
         await service.Install(package, envelope, Signed.Trust, false, false);
         Assert.Equal(hash, service.Installation.State!.Current);
         await Assert.ThrowsAsync<IOException>(() => service.Install(package, envelope, Signed.Trust, false, false));
@@ -42,6 +46,16 @@ public class InstallationServiceTests
         Assert.False(service.Exists);
         Assert.Equal([foreign], Directory.GetFileSystemEntries(service.Installation.Root, "*", SearchOption.AllDirectories)
             .Where(path => !Directory.Exists(path)));
+    }
+
+    [Fact]
+    public async Task CancelledInstallActivatesNothing()
+    {
+        var (service, package, envelope) = Downloaded();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            service.Install(package, envelope, Signed.Trust, false, false, null, new CancellationToken(true)));
+        Assert.False(service.Exists);
+        Assert.False(File.Exists(service.Installation.Launcher));
     }
 
     [Fact]
