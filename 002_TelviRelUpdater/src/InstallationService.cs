@@ -74,9 +74,9 @@ public sealed class InstallationService(ManagedInstallation installation)
                 {
                     var inventory = Path.Combine(folder, "installed-files.json");
                     if (!File.Exists(inventory)) continue;
-                    foreach (var file in ReleaseFormat.Read<Dictionary<string, string>>(File.ReadAllBytes(inventory)).Keys)
-                        if (File.Exists(Path.Combine(folder, file))) File.Delete(Path.Combine(folder, file));
-                    File.Delete(inventory);
+                    foreach (var file in ReleaseFormat.Read<Dictionary<string, string>>(File.ReadAllBytes(inventory)).Keys
+                        .Select(name => Path.Combine(folder, name)).Append(inventory))
+                        if (File.Exists(file)) File.Delete(file);
                 }
             var packages = Path.Combine(Installation.Root, "packages");
             if (Directory.Exists(packages))
