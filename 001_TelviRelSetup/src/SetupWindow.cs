@@ -240,7 +240,7 @@ internal sealed class SetupWindow : Window
     {
         busy = true;
         committing = false;
-        install.IsEnabled = false;
+        install.IsEnabled = repair.IsEnabled = launch.IsEnabled = remove.IsEnabled = confirmRemove.IsEnabled = false;
         cancel.IsEnabled = true;
         progress.IsIndeterminate = true;
         operation = new CancellationTokenSource();
@@ -257,6 +257,8 @@ internal sealed class SetupWindow : Window
         {
             busy = false;
             committing = false;
+            install.IsEnabled = available is not null;
+            repair.IsEnabled = launch.IsEnabled = remove.IsEnabled = confirmRemove.IsEnabled = true;
             cancel.IsEnabled = false;
             progress.IsIndeterminate = false;
             operation.Dispose();
