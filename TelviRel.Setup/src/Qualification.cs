@@ -36,15 +36,15 @@ internal static class Qualification
             // The install path holds a non-ASCII character and a space so path handling is
             // exercised.
             var service = new InstallationService(new ManagedInstallation(Path.Combine(root, "IDE ü spaces")));
-            var package = Path.Combine(service.Installation.Root, "packages", release.Value.Item1.PackageSha256 + ".zip");
+            var package = Path.Combine(service.Installation.Root, "packages", release.Value.Manifest.PackageSha256 + ".zip");
             Console.WriteLine("Qualification: download signed IDE package");
-            await client.Download(release.Value.Item1, package);
+            await client.Download(release.Value.Manifest, package);
             Console.WriteLine("Qualification: initial installation");
-            await service.Install(package, release.Value.Item2, distribution.Trust, false, false);
+            await service.Install(package, release.Value.Raw, distribution.Trust, false, false);
             InstallationService.SelectChannel(args[2], data);
             if (!File.ReadAllText(settings).Contains("preserved by setup")) throw new IOException("Settings were not preserved.");
             Integration.QualificationRoot = Path.Combine(root, "integration-" + Guid.NewGuid().ToString("N"));
-            Integration.Register(service.Installation, release.Value.Item1.Version, true);
+            Integration.Register(service.Installation, release.Value.Manifest.Version, true);
             Integration.VerifyRegistration(service.Installation);
             Console.WriteLine("Qualification: desktop startup handshake");
             var pid = await service.StartAndVerify();
@@ -62,7 +62,7 @@ internal static class Qualification
                 catch (IOException) when (attempt < 49) { await Task.Delay(100); }
             }
             Console.WriteLine("Qualification: repair damaged binary");
-            await service.Install(package, release.Value.Item2, distribution.Trust, true, true);
+            await service.Install(package, release.Value.Raw, distribution.Trust, true, true);
             service.Installation.VerifyInstalled(service.Installation.State!.Current, ReleaseFormat.Rid);
             // The file sits inside the installed version directory, so uninstall must leave files
             // it did not install.
@@ -76,7 +76,7 @@ internal static class Qualification
             {
                 schema = 1, Format = ReleaseFormat.Rid,
                 installer = typeof(Qualification).Assembly.GetName().Version?.ToString(),
-                release = release.Value.Item1.Version, signedDownload = true, sha256Verified = true,
+                release = release.Value.Manifest.Version, signedDownload = true, sha256Verified = true,
                 install = true, startup = true, corruptRepair = true, uninstall = true, userDataPreserved = true
             }, ReleaseFormat.Json));
             return 0;
