@@ -23,7 +23,7 @@ public static class ReleaseFormat
         UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow
     };
 
-    internal static void CheckNoDuplicates<T>(JsonElement e)
+    internal static void CheckNoDuplicates(JsonElement e)
     {
         if (e.ValueKind == JsonValueKind.Object)
         {
@@ -34,13 +34,13 @@ public static class ReleaseFormat
                 // distinct; any exact repeat at any depth rejects the whole document.
                 if (!names.Add(p.Name))
                     throw new InvalidDataException("Duplicate metadata field.");
-                CheckNoDuplicates<T>(p.Value);
+                CheckNoDuplicates(p.Value);
             }
         }
         else if (e.ValueKind == JsonValueKind.Array)
         {
             foreach (var value in e.EnumerateArray())
-                CheckNoDuplicates<T>(value);
+                CheckNoDuplicates(value);
         }
     }
 
@@ -53,7 +53,7 @@ public static class ReleaseFormat
         // Parsing once into a document before deserializing enforces the depth limit of 24 and
         // exposes every property name, which the serializer alone does not check for repeats.
         using var doc = JsonDocument.Parse(bytes, new() { MaxDepth = 24 });
-        CheckNoDuplicates<T>(doc.RootElement);
+        CheckNoDuplicates(doc.RootElement);
         return JsonSerializer.Deserialize<T>(bytes, Json) ?? throw new InvalidDataException("Missing metadata.");
     }
     public static T Verify<T>(byte[] envelope, IReadOnlyDictionary<string, string> keys)
