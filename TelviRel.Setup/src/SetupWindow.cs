@@ -178,8 +178,7 @@ internal sealed class SetupWindow : Window
         {
             // Takes the installation lock and releases it at once. If another process holds the
             // lock, this fails here, before any download starts.
-            using var update = service.Installation.Lock(true);
-            update.Dispose();
+            using (service.Installation.Lock(true)) { }
             byte[] envelope;
             ReleaseManifest manifest;
             if (repairing)
